@@ -114,7 +114,8 @@ public static class Program
 
         // Not awaited: the RangeRat link retries on its own while the Square connects.
         Task link = rangeRat.RunAsync(stop.Token);
-        await square.ConnectAsync(stop.Token);
+        // ConnectAsync ends in cancellation when the window closes or Ctrl+C comes while it's looking.
+        try { await square.ConnectAsync(stop.Token); } catch (OperationCanceledException) { }
 
         // Heartbeat every 5 s, starting only after the first Square connect returns; ready means
         // connected and ready.
