@@ -57,20 +57,18 @@ public sealed class StandInSquare
     {
         string? spec = Environment.GetEnvironmentVariable("SQUARE_STANDIN");
         if (string.IsNullOrEmpty(spec)) return;
-        try
-        {
-            string[] parts = spec.Split(',');
-            var square = new StandInSquare(parts[0].Trim(), ulong.Parse(parts[1].Replace(":", "").Replace("-", "").Trim(), NumberStyles.HexNumber, CultureInfo.InvariantCulture))
-            {
-                Battery = byte.Parse(parts[2].Trim(), CultureInfo.InvariantCulture)
-            };
-            InRange.Add(square);
-            new Thread(() => Drive(square)) { IsBackground = true, Name = "Stand-in Square" }.Start();
-        }
-        catch (Exception e) when (e is FormatException or OverflowException or IndexOutOfRangeException)
+        // The address is read as settings.json's DeviceAddress is.
+        string[] parts = spec.Split(',');
+        if (parts.Length < 3 || !SquareDevice.TryParseAddress(parts[1], out ulong address)
+            || !byte.TryParse(parts[2].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out byte battery))
         {
             Console.Error.WriteLine("SQUARE_STANDIN must be name,address,battery, e.g. Square,D4:2E:11:22:33:44,80");
+            return;
         }
+
+        var square = new StandInSquare(parts[0].Trim(), address) { Battery = battery };
+        InRange.Add(square);
+        new Thread(() => Drive(square)) { IsBackground = true, Name = "Stand-in Square" }.Start();
     }
 
     /// <summary>Each line from standard input: "off", "on", or hex bytes to send.</summary>
@@ -84,14 +82,19 @@ public sealed class StandInSquare
             else if (line == "on") square.SwitchOn();
             else if (line.Length > 0)
             {
+                byte[] bytes;
                 try
                 {
-                    square.Send(Convert.FromHexString(line));
+                    bytes = Convert.FromHexString(line);
                 }
                 catch (FormatException)
                 {
                     Console.Error.WriteLine($"Stand-in Square: \"{line}\" is neither hex bytes, on nor off");
+                    continue;
                 }
+
+                // Sent outside the parse's catch, so a fault in what receives it isn't taken for bad input.
+                square.Send(bytes);
             }
         }
     }
