@@ -54,6 +54,10 @@ public sealed class RangeRatLink
             }
             catch (OperationCanceledException)
             {
+                // Closed here too, as the break skips the step below.
+                _tcp?.Dispose();
+                _tcp = null;
+                _stream = null;
                 break;
             }
             catch (Exception e)
@@ -78,6 +82,9 @@ public sealed class RangeRatLink
     {
         var buffer = new byte[8192];
         var text = new StringBuilder();
+        // Kept across reads, so a character whose bytes are split between two reads is decoded whole.
+        var decoder = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
         while (!stop.IsCancellationRequested)
         {
             int read = await stream.ReadAsync(buffer, stop);
@@ -86,7 +93,7 @@ public sealed class RangeRatLink
                 Log.Line("RangeRat closed the connection");
                 return;
             }
-            text.Append(Encoding.UTF8.GetString(buffer, 0, read));
+            text.Append(chars, 0, decoder.GetChars(buffer, 0, read, chars, 0));
 
             // The scan restarts from the start of the kept text on each read, so only whole
             // objects are removed from it.

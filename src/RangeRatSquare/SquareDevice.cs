@@ -42,9 +42,10 @@ public sealed class SquareDevice
     private GattCharacteristic? _battery;
     /// <summary>
     /// One sequence counter is shared by every command. It is bumped when a packet is built, even
-    /// one that SendAsync then drops, and it wraps from 255 back to 0.
+    /// one that SendAsync then drops, and it wraps from 255 back to 0. It is bumped with Interlocked,
+    /// as packets are built on several threads outside the write gate; its low byte is sent.
     /// </summary>
-    private byte _sequence;
+    private int _sequence;
     private string? _lastShotRaw;
     private Timer? _heartbeat;
     private string _club = "DR";
@@ -73,6 +74,9 @@ public sealed class SquareDevice
             {
                 return;
             }
+
+            // A device that couldn't be set up is let go, with the handler SetUpAsync attached to it.
+            device?.Dispose();
 
             // If stop is cancelled during this pause, a TaskCanceledException leaves ConnectAsync.
             await Task.Delay(TimeSpan.FromSeconds(3), stop);
@@ -266,7 +270,9 @@ public sealed class SquareDevice
             await SendAsync(SelectClub(_club));
             await Task.Delay(3000);
             await ArmAsync();
-            // The first periodic heartbeat comes 5 s after arming, then every 5 s.
+            // The first periodic heartbeat comes 5 s after arming, then every 5 s. A timer left by a
+            // set-up that the link dropped during its pauses is stopped, so only one runs.
+            _heartbeat?.Dispose();
             _heartbeat = new Timer(async _ =>
             {
                 try
@@ -291,21 +297,21 @@ public sealed class SquareDevice
     /// Every command is 9 bytes: 0x11, the command byte, the sequence, then six payload bytes. Here
     /// all six are 0.
     /// </summary>
-    private byte[] Heartbeat() => new byte[] { 0x11, 0x83, _sequence++, 0, 0, 0, 0, 0, 0 };
+    private byte[] Heartbeat() => new byte[] { 0x11, 0x83, (byte)(Interlocked.Increment(ref _sequence) - 1), 0, 0, 0, 0, 0, 0 };
 
     /// <summary>
     /// Byte 3 is the low nibble of the mode. Byte 4 is 0x10 plus the low nibble of SpinMode, so
     /// SpinMode 2 gives 0x12. ArmAsync always passes mode 1.
     /// </summary>
     private byte[] DetectBall(int mode) =>
-        new byte[] { 0x11, 0x81, _sequence++, (byte)(mode & 0x0F), (byte)(0x10 | (_settings.SpinMode & 0x0F)), 0, 0, 0, 0 };
+        new byte[] { 0x11, 0x81, (byte)(Interlocked.Increment(ref _sequence) - 1), (byte)(mode & 0x0F), (byte)(0x10 | (_settings.SpinMode & 0x0F)), 0, 0, 0, 0 };
 
     private byte[] SelectClub(string club)
     {
         // An unknown club sends the DR code. PW's 0xA06 goes out as 0x0A, 0x06. H4, I3 and I4 all
         // send the same code.
         var code = ClubCodes.TryGetValue(club, out var c) ? c : ClubCodes["DR"];
-        return new byte[] { 0x11, 0x82, _sequence++, (byte)(code >> 8), (byte)(code & 0xFF), 0, 0, 0, 0 };
+        return new byte[] { 0x11, 0x82, (byte)(Interlocked.Increment(ref _sequence) - 1), (byte)(code >> 8), (byte)(code & 0xFF), 0, 0, 0, 0 };
     }
 
     public Task ArmAsync() => SendAsync(DetectBall(1));
