@@ -431,17 +431,17 @@ public sealed class SquareDevice
         }
 
         // Fields are little-endian int16 in hundredths. Bytes 0x10 0x27 give 10000, which is
-        // 100.00. Backspin is not scaled.
+        // 100.00. Spin is not scaled.
         double initialVelocity = BinaryPrimitives.ReadInt16LittleEndian(b.AsSpan(3)) / 100.0;
-        double clubVelocity = BinaryPrimitives.ReadInt16LittleEndian(b.AsSpan(5)) / 100.0;
-        // DirectionSign and SpinAxisSign can flip the sign of launch and spin axis.
-        double launch = (BinaryPrimitives.ReadInt16LittleEndian(b.AsSpan(7)) / 100.0) * _settings.DirectionSign;
-        double backspin = BinaryPrimitives.ReadInt16LittleEndian(b.AsSpan(9));
+        double launch = BinaryPrimitives.ReadInt16LittleEndian(b.AsSpan(5)) / 100.0;
+        // DirectionSign and SpinAxisSign can flip the sign of direction and spin axis.
+        double direction = (BinaryPrimitives.ReadInt16LittleEndian(b.AsSpan(7)) / 100.0) * _settings.DirectionSign;
+        double spin = BinaryPrimitives.ReadInt16LittleEndian(b.AsSpan(9));
         double spinAxis = (BinaryPrimitives.ReadInt16LittleEndian(b.AsSpan(11)) / 100.0) * _settings.SpinAxisSign;
 
         // Out-of-range values are logged and skipped: ball speed must be above 0 and below 250,
-        // backspin between 0 and 29999, and club speed not negative.
-        if (initialVelocity <= 0 || initialVelocity >= 250 || backspin < 0 || backspin >= 30000 || clubVelocity < 0)
+        // spin between 0 and 29999, and launch not negative.
+        if (initialVelocity <= 0 || initialVelocity >= 250 || spin < 0 || spin >= 30000 || launch < 0)
         {
             Log.Line($"Ignored an unreadable shot ({raw})");
             return;
@@ -454,7 +454,7 @@ public sealed class SquareDevice
 
         // 0x13 in byte 2 marks a putt.
         var putting = b[2] == 0x13;
-        Shot?.Invoke(new SquareShot(putting, initialVelocity, clubVelocity, launch, backspin, spinAxis, raw));
+        Shot?.Invoke(new SquareShot(putting, initialVelocity, launch, direction, spin, spinAxis, raw));
 
         // Re-arm once the shot has been hit.
         _ = Task.Run(async () =>
