@@ -232,9 +232,9 @@ public static class Program
 
         // Two replies back to back with nothing between them, as the link's brace splitter
         // expects; only the 201 carries the player.
-        string route = "{\"Code\":200,\"Message\":\"Ball Data received\"}" +
-                       "{\"Code\":201,\"Message\":\"GSPro Player Information\",\"Player\":{\"Handed\":\"RH\",\"Club\":\"I7\",\"DistanceToTarget\":150.0}}";
-        await stream.WriteAsync(Encoding.UTF8.GetBytes(route));
+        string replies = "{\"Code\":200,\"Message\":\"Ball Data received\"}" +
+                         "{\"Code\":201,\"Message\":\"GSPro Player Information\",\"Player\":{\"Handed\":\"RH\",\"Club\":\"I7\",\"DistanceToTarget\":150.0}}";
+        await stream.WriteAsync(Encoding.UTF8.GetBytes(replies));
         // Waits at most 40 × 50 ms = 2 s for the club.
         for (int i = 0; i < 40 && club == null; i++) await Task.Delay(50);
         Check(club == "I7", "club from RangeRat: " + club);
