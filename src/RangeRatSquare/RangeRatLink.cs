@@ -26,7 +26,7 @@ public sealed class RangeRatLink
     /// </summary>
     private readonly SemaphoreSlim _sendGate = new SemaphoreSlim(1, 1);
 
-    public bool Connected => _tcp?.Connected ?? false;
+    public bool Connected => _stream != null && (_tcp?.Connected ?? false);
 
     /// <summary>The club and the hand ("RH" or "LH") RangeRat reports for the player.</summary>
     public event Action<string, string>? Player;

@@ -19,8 +19,12 @@ public class ProgramTests
             WorkingDirectory = folder
         };
         using var process = Process.Start(start)!;
+        // Its few lines fit the pipe, so it can end before they're read. Mono's exit alone can
+        // take up to a minute.
+        bool exited = process.WaitForExit(120000);
+        if (!exited) process.Kill();
         string output = process.StandardOutput.ReadToEnd();
-        Assert.True(process.WaitForExit(60000), output);
+        Assert.True(exited, output);
         Assert.True(process.ExitCode == 0, output + process.StandardError.ReadToEnd());
         Assert.Contains("ALL PASSED", output);
         Assert.DoesNotContain("FAIL", output);

@@ -10,7 +10,10 @@ public class RangeRatLinkTests
     private static async Task<JsonNode> Document(NetworkStream stream)
     {
         var buffer = new byte[8192];
-        int n = await stream.ReadAsync(buffer, 0, buffer.Length);
+        // Bounded, so a document that never comes fails the test instead of hanging the run.
+        var read = stream.ReadAsync(buffer, 0, buffer.Length);
+        Assert.Same(read, await Task.WhenAny(read, Task.Delay(10000)));
+        int n = read.Result;
         return JsonNode.Parse(Encoding.UTF8.GetString(buffer, 0, n))!;
     }
 
