@@ -15,11 +15,13 @@ internal static class Net
         return (listener, new Settings { RangeRatPort = ((IPEndPoint)listener.LocalEndpoint).Port });
     }
 
-    public static async Task<TcpClient> Accept(TcpListener listener)
+    public static Task<TcpClient> Accept(TcpListener listener) => Within(listener.AcceptTcpClientAsync());
+
+    /// <summary>The task's result within 10 s, so what never comes fails the test instead of hanging the run.</summary>
+    public static async Task<T> Within<T>(Task<T> task)
     {
-        var accept = listener.AcceptTcpClientAsync();
-        Assert.Same(accept, await Task.WhenAny(accept, Task.Delay(10000)));
-        return accept.Result;
+        Assert.Same(task, await Task.WhenAny(task, Task.Delay(10000)));
+        return task.Result;
     }
 
     public static Task Write(NetworkStream stream, string text)

@@ -10,10 +10,7 @@ public class RangeRatLinkTests
     private static async Task<JsonNode> Document(NetworkStream stream)
     {
         var buffer = new byte[8192];
-        // Bounded, so a document that never comes fails the test instead of hanging the run.
-        var read = stream.ReadAsync(buffer, 0, buffer.Length);
-        Assert.Same(read, await Task.WhenAny(read, Task.Delay(10000)));
-        int n = read.Result;
+        int n = await Net.Within(stream.ReadAsync(buffer, 0, buffer.Length));
         return JsonNode.Parse(Encoding.UTF8.GetString(buffer, 0, n))!;
     }
 
